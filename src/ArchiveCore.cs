@@ -62,7 +62,7 @@ public static class ArchiveCore
         // Hashes the whole stream in one call, with no cancellation or progress reports.
         using var sha=System.Security.Cryptography.SHA256.Create(); return HashHex(sha.ComputeHash(stream));
     }
-    public static string Hash(string file,System.Func<bool> cancel,System.Action<string> progress)
+    public static string Hash(string file,System.Func<bool> cancel,System.Action<string> progress=null)
     { using var input=System.IO.File.OpenRead(file); return Hash(input,cancel,progress); }
     public static string Hash(System.IO.Stream input,System.Func<bool> cancel,System.Action<string> progress)
     { return Hash(input,cancel,progress,new byte[BufferSize]); }
@@ -245,7 +245,7 @@ public static class ArchiveCore
         if(stagedByPath?.Count>0)throw new System.IO.IOException("Staged file is missing: "+stagedByPath.Values.First().path);
         return files;
     }
-    internal static void WriteZip(string staging,string path,System.Collections.Generic.IReadOnlyList<FileReceipt> receipts,System.Func<bool> cancel,System.Action<string> progress,System.Action created=null)
+    internal static void WriteZip(string staging,string path,System.Collections.Generic.IReadOnlyList<FileReceipt> receipts,System.Func<bool> cancel,System.Action<string> progress=null,System.Action created=null)
     {
         RejectLinks(path);
         // CreateNew fails if the partial file already exists. created runs once the file exists on
@@ -253,7 +253,7 @@ public static class ArchiveCore
         using(var output=new System.IO.FileStream(path,System.IO.FileMode.CreateNew,System.IO.FileAccess.ReadWrite,System.IO.FileShare.None))
         { created?.Invoke();using(var zip=new System.IO.Compression.ZipArchive(output,System.IO.Compression.ZipArchiveMode.Create,leaveOpen:true))foreach(var receipt in receipts)WriteEntry(zip,staging,receipt,cancel,progress);output.Flush(true); }
     }
-    internal static void WriteEntry(System.IO.Compression.ZipArchive zip,string staging,FileReceipt receipt,System.Func<bool> cancel,System.Action<string> progress)
+    internal static void WriteEntry(System.IO.Compression.ZipArchive zip,string staging,FileReceipt receipt,System.Func<bool> cancel,System.Action<string> progress=null)
     {
         if(cancel())throw new System.OperationCanceledException();
         // Entries ending in ".zip" are stored without compression; all others use Optimal.
@@ -267,7 +267,7 @@ public static class ArchiveCore
     /// The equal counts together with the seen set mean every receipt maps to its own entry. Each
     /// entry's uncompressed length and hash must then match its receipt.
     /// </summary>
-    internal static void VerifyZip(string path,System.Collections.Generic.IReadOnlyList<FileReceipt> receipts,System.Func<bool> cancel,System.Action<string> progress)
+    internal static void VerifyZip(string path,System.Collections.Generic.IReadOnlyList<FileReceipt> receipts,System.Func<bool> cancel,System.Action<string> progress=null)
     {
         using(var zip=System.IO.Compression.ZipFile.OpenRead(path)) {
             if(zip.Entries.Count!=receipts.Count)throw new System.IO.IOException("ZIP entry count mismatch.");

@@ -149,7 +149,7 @@ internal sealed class NetworkExport : IDisposable
 	/// The peer must be a ready, connected peer on this server and its host name must be on the
 	/// admin list.
 	/// </summary>
-	private static bool Authorized(ZRpc rpc)
+	internal static bool Authorized(ZRpc rpc)
 	{
 		ZNet net = ZNet.instance;
 		return net && net.IsServer() && rpc != null && rpc.IsConnected() &&
