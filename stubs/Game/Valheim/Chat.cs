@@ -40,7 +40,7 @@ public sealed class ZRoutedRpc
 
     internal void AddPeer(ZNetPeer peer) => peer.m_rpc.Register("RoutedRPC", (rpc, package) =>
     {
-        RoutedRPCData data = RoutedRPCData.Deserialize(package);
+        RoutedRPCData data = RoutedRPCData.Deserialize(package.ReadPackage());
         if (server) RouteRPC(data); else HandleRoutedRPC(data);
     });
 

@@ -1,0 +1,88 @@
+// Jobs 10, 11 and 5 across players: a dedicated server and a client, each started from the
+// start command, talking over ZRpc on free loopback ports.
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Xunit;
+
+namespace Tests
+{
+    public class NetworkJobTests
+    {
+        private static int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
+
+        /// <summary>Starts a dedicated server with the EWP stand-in, runs the client's lines, then stops the server.</summary>
+        private static (string Client, GameRun Server, GameRun ClientGame) Play(string user, string[] serverLines, params string[] clientLines)
+        {
+            var server = new GameRun();
+            EwpJobTests.WriteRules(server);
+            File.WriteAllText(Path.Combine(server.Folder, "adminlist.txt"), "admin1\n");
+            int port = FreePort();
+            using Process process = server.Launch(EwpJobTests.WithEwp.Concat(new[] { "--mode", "server", "--port", port.ToString() }).ToArray());
+            var serverError = process.StandardError.ReadToEndAsync();
+            var serverOutput = process.StandardOutput.ReadToEndAsync();
+            foreach (string line in serverLines) process.StandardInput.WriteLine(line);
+            process.StandardInput.Flush();
+            for (int attempt = 0; attempt < 100; attempt++)
+            {
+                try { using var probe = new TcpClient("127.0.0.1", port); break; }
+                catch (SocketException) { Thread.Sleep(100); }
+            }
+            var client = new GameRun();
+            string output = client.Run(new[] { "--mode", "client", "--connect", "127.0.0.1:" + port, "--user", user, "--player", "Ann" }, clientLines);
+            process.StandardInput.WriteLine("/wait 1");
+            process.StandardInput.WriteLine("/quit");
+            process.StandardInput.Flush();
+            process.WaitForExit(30000);
+            return (output, server, client);
+        }
+
+        [Fact]
+        public void AdminFetchesTheServerZipWithWorldChatAndServerEwpRecording()
+        {
+            var (output, server, client) = Play("admin1", new[] { "/wait 7", "ewp_spawn Boar" },
+                "/wait 3", "/say hi from Ann", "/shout LOUD", "/key escape", "/click Log Exporter", "/wait 1",
+                "/click Record server EWP activity", "/wait 4", "/screen", "/click Export logs", "/wait 8", "/screen");
+            string[] screens = MenuJobTests.Screens(output);
+            Assert.Contains("[screen] [x] Include server logs", screens[0]);
+            Assert.Contains("[screen] [x] Record server EWP activity", screens[0]);
+            Assert.Contains("[screen] ZIP saved.", screens[1]);
+            string zip = Assert.Single(client.Zips());
+            string[] entries = GameRun.Entries(zip);
+            Assert.Contains("server/manifest.json", entries);
+            Assert.Contains(entries, e => e.StartsWith("server/world/_main.") && e.EndsWith(".ok"));
+            Assert.Contains(entries, e => e.StartsWith("server/logs/exporter/ewp-"));
+            var summary = GameRun.Manifest(zip)["summary"];
+            Assert.True((bool)summary["serverFiles"]["included"]);
+            Assert.True((bool)summary["serverFiles"]["ewpActivity"]["included"]);
+            Assert.Equal("server/world/", (string)summary["worldFiles"]["path"]);
+            string chat = GameRun.Read(zip, "Chat.txt");
+            Assert.Single(chat.Split('\n'), l => l.EndsWith("Say  Ann: hi from Ann"));
+            Assert.Single(chat.Split('\n'), l => l.EndsWith("Shout  Ann: LOUD"));
+            Assert.Contains(server.JournalLines("chat"), l => l.Contains("\"source\":\"server-routed\"") && l.Contains("hi from Ann"));
+            Assert.Contains("Server ZIP ready to send", server.Log);
+            Assert.Empty(Directory.GetFiles(Path.Combine(server.Folder, "BepInEx", "ValheimLogExporter", "ServerTransfers"), "*.zip"));
+        }
+
+        [Fact]
+        public void NonAdminGetsALocalExportWithTheReason()
+        {
+            var (output, _, client) = Play("guest", Array.Empty<string>(), "/wait 3", "logexporter export", "/wait 5");
+            Assert.Contains("Server logs require a server admin account.", output);
+            var summary = GameRun.Manifest(Assert.Single(client.Zips()))["summary"];
+            Assert.False((bool)summary["serverFiles"]["included"]);
+            Assert.Equal("Server logs require a server admin account.", (string)summary["serverFiles"]["detail"]);
+        }
+    }
+}
