@@ -7,6 +7,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Tests
@@ -51,7 +52,7 @@ namespace Tests
         [Fact]
         public void AdminFetchesTheServerZipWithWorldChatAndServerEwpRecording()
         {
-            var (output, server, client) = Play("admin1", new[] { "/wait 7", "ewp_spawn Boar" },
+            var (output, server, client) = Play("admin1", new[] { "/wait 1", "ewp_reload", "/wait 6", "ewp_spawn Boar" },
                 "/wait 3", "/say hi from Ann", "/shout LOUD", "/key escape", "/click Log Exporter", "/wait 1",
                 "/click Record server EWP activity", "/wait 4", "/screen", "/click Export logs", "/wait 8", "/screen");
             string[] screens = MenuJobTests.Screens(output);
@@ -71,6 +72,8 @@ namespace Tests
             Assert.Single(chat.Split('\n'), l => l.EndsWith("Say  Ann: hi from Ann"));
             Assert.Single(chat.Split('\n'), l => l.EndsWith("Shout  Ann: LOUD"));
             Assert.Contains(server.JournalLines("chat"), l => l.Contains("\"source\":\"server-routed\"") && l.Contains("hi from Ann"));
+            Assert.Contains(JObject.Parse(GameRun.Read(zip, "server/manifest.json"))["recentEwpDiagnostics"],
+                d => ((string)d).Contains("Failed to load broken.yaml"));
             Assert.Contains("Server ZIP ready to send", server.Log);
             Assert.Empty(Directory.GetFiles(Path.Combine(server.Folder, "BepInEx", "ValheimLogExporter", "ServerTransfers"), "*.zip"));
         }

@@ -167,6 +167,22 @@ namespace Tests
         }
 
         [Fact]
+        public void TraceWriterNumbersEveryRecordWritesEachCatalogOnceAndSealsOnFlush()
+        {
+            string folder = Temp();
+            using var writer = new EwpTraceWriter(folder, "p", 2, 4194304, () => true);
+            writer.RequestStop();
+            Assert.False(writer.Enqueue("s", new { n = 0 }));
+            using var trace = new EwpTraceWriter(folder, "p", 8, 4194304, () => true);
+            for (int i = 1; i <= 3; i++) Assert.True(trace.Enqueue("s", new { n = i }, "0:1", new { source = "x" }));
+            Assert.True(trace.Flush(5000, true));
+            string file = Assert.Single(Directory.GetFiles(Path.Combine(folder, "client"), "ewp-*.jsonl"));
+            var lines = File.ReadAllLines(file).Select(Newtonsoft.Json.Linq.JObject.Parse).ToArray();
+            Assert.Equal(new[] { 1L, 2, 3 }, lines.Select(l => (long)l["sequence"]));
+            Assert.Single(lines, l => l["catalog"].HasValues);
+        }
+
+        [Fact]
         public void FramerateDipsCountOnlyWhenSustained()
         {
             string Report(double frameSeconds, double lowSeconds)
