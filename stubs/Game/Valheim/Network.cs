@@ -234,20 +234,24 @@ public class ZNet : MonoBehaviour
         return peer;
     }
 
-    /// <summary>The server learns the client's uid, name and user id and answers with the world; the client takes the world.</summary>
+    /// <summary>
+    /// Hello: (uid, name, detail). A client sends its player name and user id; the server answers
+    /// with the world's name and uid, which the client takes as its world.
+    /// </summary>
     private void PeerInfo(ZNetPeer peer, ZPackage package)
     {
         peer.m_uid = package.ReadLong();
-        peer.m_playerName = package.ReadString();
+        string name = package.ReadString(), detail = package.ReadString();
         if (server)
         {
-            peer.m_rpc.GetSocket().HostName = package.ReadString();
+            peer.m_playerName = name;
+            peer.m_rpc.GetSocket().HostName = detail;
             peer.m_rpc.Invoke("PeerInfo", uid, world.m_name, world.m_uid.ToString());
         }
         else
         {
-            world = new World { m_name = peer.m_playerName, m_uid = long.Parse(package.ReadString()) };
             peer.m_playerName = "Server";
+            world = new World { m_name = name, m_uid = long.Parse(detail) };
         }
         peer.ready = true;
     }
