@@ -207,15 +207,7 @@ internal sealed class NetworkExport : IDisposable
 			if (Now >= nextPeers)
 			{
 				nextPeers = Now + 0.5;
-				ZRpc[] peers = ZNet.instance
-					? ZNet.instance.GetPeers().Where(p => p.IsReady() && p.m_rpc.IsConnected()).Select(p => p.m_rpc).ToArray()
-					: new ZRpc[0];
-				foreach (ZRpc gone in registered.Where(r => !peers.Contains(r)).ToArray())
-				{
-					gone.Unregister(RpcName); registered.Remove(gone);
-				}
-				foreach (ZRpc peer in peers)
-					if (registered.Add(peer)) peer.Register<WirePayload>(RpcName, Receive);
+				ZRpc[] peers = RegisterReadyPeers(registered, RpcName, Receive);
 				// A Hello is retried every 2 seconds, up to MaxHellos times, only while no Ready
 				// has arrived.
 				if (unavailable == WaitingForServer && helloAttempts < MaxHellos && Now >= nextHello)
@@ -237,6 +229,24 @@ internal sealed class NetworkExport : IDisposable
 			if (download != null) FinishDownload(error.Message);
 			if (serving != null) StopServing();
 		}
+	}
+
+	/// <summary>
+	/// Registers handler under name on each ready, connected peer not yet in registered, drops the
+	/// registrations of peers that are gone, and returns the ready peers.
+	/// </summary>
+	internal static ZRpc[] RegisterReadyPeers(HashSet<ZRpc> registered, string name, Action<ZRpc, WirePayload> handler)
+	{
+		ZRpc[] peers = ZNet.instance
+			? ZNet.instance.GetPeers().Where(p => p.IsReady() && p.m_rpc.IsConnected()).Select(p => p.m_rpc).ToArray()
+			: new ZRpc[0];
+		foreach (ZRpc gone in registered.Where(r => !peers.Contains(r)).ToArray())
+		{
+			gone.Unregister(name); registered.Remove(gone);
+		}
+		foreach (ZRpc peer in peers)
+			if (registered.Add(peer)) peer.Register<WirePayload>(name, handler);
+		return peers;
 	}
 
 	/// <summary>

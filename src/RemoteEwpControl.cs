@@ -9,7 +9,6 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Linq;
 
 namespace ValheimLogExporter
 {
@@ -66,15 +65,7 @@ namespace ValheimLogExporter
             }
             if (Now < nextPeers) return;
             nextPeers = Now + 0.5;
-            ZRpc[] peers = ZNet.instance
-                ? ZNet.instance.GetPeers().Where(p => p.IsReady() && p.m_rpc.IsConnected()).Select(p => p.m_rpc).ToArray()
-                : new ZRpc[0];
-            foreach (ZRpc gone in registered.Where(r => !peers.Contains(r)).ToArray())
-            {
-                gone.Unregister(RpcName); registered.Remove(gone);
-            }
-            foreach (ZRpc peer in peers)
-                if (registered.Add(peer)) peer.Register<WirePayload>(RpcName, Receive);
+            NetworkExport.RegisterReadyPeers(registered, RpcName, Receive);
             if (answeredBy == null) Refresh();
         }
 
