@@ -194,8 +194,8 @@ namespace ValheimLogExporter
         {
             if (!RecordedType((int)type)) return;
             // The local player's own messages are skipped here because Sending already recorded
-            // them.
-            if (ZNet.instance && senderID == ZNet.GetUID()) return;
+            // them, and so is every message on a host, which RecordRoute records as it relays.
+            if (ZNet.instance && (senderID == ZNet.GetUID() || ZNet.instance.IsServer())) return;
             Safely(current =>
             {
                 var network = ZNet.instance;

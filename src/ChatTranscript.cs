@@ -241,10 +241,11 @@ namespace ValheimLogExporter {
         }
         /// <summary>Merges local-log rows into the matching server-received rows.</summary>
         static void MergeMirrors(IEnumerable<Message> local, IEnumerable<Message> server) {
-            // Rows with a send ID are left to MergeSends; unknown world, peer or time rule a row
-            // out.
+            // Local rows with a send ID are left to MergeSends; a host's own sends reach the
+            // server log with one and pair here with their receipts. Unknown world, peer or time
+            // rule a row out.
             bool Matchable(Message message) {
-                return !message.Mirrored && message.SendId == null && message.World != 0 &&
+                return !message.Mirrored && (message.SendId == null || message.Server) && message.World != 0 &&
                     message.Peer != 0 && message.Time != null;
             }
             ILookup<Tuple<long, long, string, string>, Message> remote = server.Where(Matchable).ToLookup(

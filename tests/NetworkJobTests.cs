@@ -1,5 +1,5 @@
-// Jobs 10, 11 and 5 across players: a dedicated server and a client, each started from the
-// start command, talking over ZRpc on free loopback ports.
+// Jobs 10, 11 and 5 across players: a dedicated server or an open host and a client, each started
+// from the start command, talking over ZRpc on free loopback ports.
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -23,6 +23,15 @@ namespace Tests
             return port;
         }
 
+        private static void WaitForListening(int port)
+        {
+            for (int attempt = 0; attempt < 100; attempt++)
+            {
+                try { using var probe = new TcpClient("127.0.0.1", port); break; }
+                catch (SocketException) { Thread.Sleep(100); }
+            }
+        }
+
         /// <summary>Starts a dedicated server with the EWP stand-in, runs the client's lines, then stops the server.</summary>
         private static (string Client, GameRun Server, GameRun ClientGame) Play(string user, string[] serverLines, params string[] clientLines)
         {
@@ -35,11 +44,7 @@ namespace Tests
             var serverOutput = process.StandardOutput.ReadToEndAsync();
             foreach (string line in serverLines) process.StandardInput.WriteLine(line);
             process.StandardInput.Flush();
-            for (int attempt = 0; attempt < 100; attempt++)
-            {
-                try { using var probe = new TcpClient("127.0.0.1", port); break; }
-                catch (SocketException) { Thread.Sleep(100); }
-            }
+            WaitForListening(port);
             var client = new GameRun();
             string output = client.Run(new[] { "--mode", "client", "--connect", "127.0.0.1:" + port, "--user", user, "--player", "Ann" }, clientLines);
             process.StandardInput.WriteLine("/wait 1");
@@ -76,6 +81,32 @@ namespace Tests
                 d => ((string)d).Contains("Failed to load broken.yaml"));
             Assert.Contains("Server ZIP ready to send", server.Log);
             Assert.Empty(Directory.GetFiles(Path.Combine(server.Folder, "BepInEx", "ValheimLogExporter", "ServerTransfers"), "*.zip"));
+        }
+
+        [Fact]
+        public void HostAndJoinedClientChatAppearsOnceInBothExports()
+        {
+            var host = new GameRun();
+            File.WriteAllText(Path.Combine(host.Folder, "adminlist.txt"), "admin8\n");
+            int port = FreePort();
+            using Process process = host.Launch("--mode", "host", "--port", port.ToString(), "--user", "skipper1", "--player", "Hana");
+            _ = process.StandardOutput.ReadToEndAsync();
+            _ = process.StandardError.ReadToEndAsync();
+            foreach (string line in new[] { "/wait 5", "/say welcome aboard Ivo", "/shout HANA HERE" }) process.StandardInput.WriteLine(line);
+            process.StandardInput.Flush();
+            WaitForListening(port);
+            var client = new GameRun();
+            client.Run(new[] { "--mode", "client", "--connect", "127.0.0.1:" + port, "--user", "admin8", "--player", "Ivo" },
+                "/wait 2", "/say evening from Ivo", "/shout IVO CALLING", "/wait 6", "logexporter export", "/wait 8");
+            foreach (string line in new[] { "logexporter export", "/wait 5", "/quit" }) process.StandardInput.WriteLine(line);
+            process.StandardInput.Flush();
+            process.WaitForExit(30000);
+            foreach (GameRun game in new[] { host, client })
+            {
+                string[] chat = GameRun.Read(Assert.Single(game.Zips()), "Chat.txt").Split('\n');
+                foreach (string line in new[] { "Say  Hana: welcome aboard Ivo", "Shout  Hana: HANA HERE", "Say  Ivo: evening from Ivo", "Shout  Ivo: IVO CALLING" })
+                    Assert.Single(chat, l => l.EndsWith(line));
+            }
         }
 
         [Fact]
