@@ -36,7 +36,7 @@ namespace Tests
         [Fact]
         public void ExportWritesAVerifiedZipWithLogsJournalsConfigProjectFilesAndWorld()
         {
-            var game = new GameRun();
+            var game = new GameRun(openFolder: true);
             string rules = Path.Combine(game.Folder, "BepInEx", "config", "expand_world");
             Directory.CreateDirectory(rules);
             File.WriteAllText(Path.Combine(rules, "expand_prefabs.yaml"), "- prefab: Boar\n");
@@ -50,11 +50,13 @@ namespace Tests
             Assert.Contains(entries, e => e.StartsWith("world/_main.") && e.EndsWith(".ok"));
             var manifest = GameRun.Manifest(zip);
             Assert.Equal("complete", (string)manifest["summary"]["outcome"]);
-            Assert.Equal((string)manifest["session"]["id"], (string)manifest["session"]["id"]);
             Assert.Contains(manifest["plugins"], p => (string)p["guid"] == "com.alberel.valheimlogexporter");
             Assert.Contains(manifest["pluginDiskFiles"], p => ((string)p["sha256"]).Length == 64);
             Assert.Empty(manifest["issues"]);
             Assert.Contains("[chat] Log Exporter: ZIP saved.", output);
+            Assert.Contains("[files] " + Path.GetDirectoryName(zip) + "\n", output);
+            Assert.Contains("[files]   " + Path.GetFileName(zip) + "\n", output);
+            Assert.DoesNotContain("Could not open the export folder", game.Log);
             Assert.Equal(Path.GetFileName(Path.GetDirectoryName(zip)), File.ReadAllText(Path.Combine(game.Exports, ".last-export")));
         }
 
@@ -64,12 +66,17 @@ namespace Tests
             // A client whose server never answers has no world yet.
             var server = new TcpListener(IPAddress.Loopback, 0);
             server.Start();
+            string address = "127.0.0.1:" + ((IPEndPoint)server.LocalEndpoint).Port;
             try
             {
-                string output = new GameRun().Run(new[] { "--mode", "client", "--connect", "127.0.0.1:" + ((IPEndPoint)server.LocalEndpoint).Port }, "logexporter export");
+                string output = new GameRun().Run(new[] { "--mode", "client", "--connect", address }, "logexporter export");
                 Assert.Contains("[chat] Load a world before creating a ZIP.", output);
             }
             finally { server.Stop(); }
+            // Nor has one whose connection failed; the game goes on without a server.
+            string refused = new GameRun().Run(new[] { "--mode", "client", "--connect", address }, "logexporter export");
+            Assert.Contains("[console] Could not connect to " + address, refused);
+            Assert.Contains("[chat] Load a world before creating a ZIP.", refused);
         }
 
         [Fact]

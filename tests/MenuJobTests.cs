@@ -32,7 +32,7 @@ namespace Tests
                 "/click Save and include world", "/click Export logs", "/wait 4", "/screen",
                 "/click Options", "/click Record framerate dips", "/click Open folder after export", "/click Auto-clear local diagnostics", "/screen",
                 "/click Back", "/click Export logs", "/wait 4", "/click Options",
-                "/click Clear exported local diagnostics", "/screen", "/click No", "/click Clear exported local diagnostics", "/click Yes", "/wait 1", "/screen",
+                "/click Clear exported local diagnostics", "/key escape", "/screen", "/click No", "/click Clear exported local diagnostics", "/click Yes", "/wait 1", "/screen",
                 "/key escape", "/key escape", "/screen" }).ToArray());
             string[] screens = Screens(output);
             Assert.Contains("[screen] ZIP saved.", screens[0]);
@@ -46,6 +46,7 @@ namespace Tests
             Assert.Contains("Save and include world = false", settings);
             Assert.Contains("Auto-clear exported local logs = false", settings);
             Assert.Contains("[screen] Popup: Clear exported local diagnostics?", screens[2]);
+            Assert.Contains("[screen] Export options", screens[2]);
             Assert.Contains("[screen] Saved diagnostics cleared from future ZIPs.", screens[3]);
             Assert.Contains("[screen] <Log Exporter>", screens[4]);
             Assert.Equal(2, game.Zips().Length);

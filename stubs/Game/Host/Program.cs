@@ -47,6 +47,8 @@ namespace GameHost
             string adminList = Path.Combine(BepInEx.Paths.GameRootPath, "adminlist.txt");
             if (!File.Exists(adminList)) File.WriteAllText(adminList, "");
             Logger.Listeners.Add(new DiskLogListener(Path.Combine(BepInEx.Paths.BepInExRootPath, "LogOutput.log")));
+            // The file browser stand-in (xdg-open) beside the program opens folders for this process.
+            Environment.SetEnvironmentVariable("PATH", AppContext.BaseDirectory + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
             Application.isBatchMode = mode == "server";
             UserInfo.LocalName = Option("player", "Player");
             UserInfo.LocalId = Option("user", "local-user");

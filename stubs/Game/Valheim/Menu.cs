@@ -45,7 +45,8 @@ public class Menu : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
-        if (!ZInput.GetKeyDown(KeyCode.Escape)) return;
+        // An open popup or text input keeps Escape for itself.
+        if (!ZInput.GetKeyDown(KeyCode.Escape) || UnifiedPopup.IsVisible() || TextInput.IsVisible()) return;
         if (!m_root.gameObject.activeSelf) Show();
         else if (m_quitDialog.gameObject.activeSelf) { m_quitDialog.gameObject.SetActive(false); m_menuDialog.gameObject.SetActive(true); }
         else if (settingsWindow) { Destroy(settingsWindow); settingsWindow = null; m_menuDialog.gameObject.SetActive(true); }

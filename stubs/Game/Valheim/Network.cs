@@ -220,7 +220,14 @@ public class ZNet : MonoBehaviour
     {
         string[] parts = address.Split(':');
         var client = new TcpClient();
-        client.Connect(parts[0], int.Parse(parts[1]));
+        try { client.Connect(parts[0], int.Parse(parts[1])); }
+        catch (SocketException error)
+        {
+            // As the game, carry on with no server connection and so no world.
+            Console.WriteLine("[console] Could not connect to " + address + ": " + error.Message);
+            client.Dispose();
+            return;
+        }
         serverPeer = AddPeer(new ZSocket(client));
         serverPeer.m_rpc.Invoke("PeerInfo", uid, UserInfo.LocalName, UserInfo.LocalId);
     }
@@ -282,12 +289,15 @@ public class ZNet : MonoBehaviour
     {
         if (saving && --saveFrames <= 0)
         {
-            try { world.WriteGeneration(SaveSystem.GetSaveNumber() + 1, ZDOMan.instance.Objects); }
+            try
+            {
+                world.WriteGeneration(SaveSystem.GetSaveNumber() + 1, ZDOMan.instance.Objects);
+                Debug.Log("World saved: generation " + SaveSystem.GetSaveNumber());
+            }
             catch (Exception error) { Debug.LogError("World save failed: " + error.Message); }
             saving = false;
             SetSaving(false);
             saveCooldownUntil = Time.unscaledTimeAsDouble + SaveCooldownSeconds;
-            Debug.Log("World saved: generation " + SaveSystem.GetSaveNumber());
         }
         while (listener != null && listener.Pending()) AddPeer(new ZSocket(listener.AcceptTcpClient()));
         foreach (ZNetPeer peer in peers.ToArray())
