@@ -13,6 +13,7 @@ namespace ValheimLogExporter
         private ZNet network;
         private World world;
         private ZRpc server;
+        private DateTime started = DateTime.UtcNow;
 
         /// <summary>32 hex digits ("N" format); a new one is made whenever the identity changes.</summary>
         internal string Id { get; private set; } = Guid.NewGuid().ToString("N");
@@ -31,6 +32,7 @@ namespace ValheimLogExporter
             world = currentWorld;
             server = currentServer;
             Id = Guid.NewGuid().ToString("N");
+            started = DateTime.UtcNow;
             WorldName = currentWorld?.m_name;
             WorldUid = currentWorld?.m_uid ?? 0;
         }
@@ -47,7 +49,7 @@ namespace ValheimLogExporter
                 role = !connected ? "none" : network.IsDedicated() ? "dedicated" : network.IsServer()
                     ? (ZNet.IsOpenServer() ? "open-server" : "single-player") : "client",
                 peerId = connected ? ZNet.GetUID() : 0L,
-                startedUtc = DateTime.UtcNow.ToString("o")
+                startedUtc = started.ToString("o")
             };
         }
 

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Tests
@@ -50,6 +51,9 @@ namespace Tests
             Assert.Contains(entries, e => e.StartsWith("world/_main.") && e.EndsWith(".ok"));
             var manifest = GameRun.Manifest(zip);
             Assert.Equal("complete", (string)manifest["summary"]["outcome"]);
+            // The session as the journal recorded it when the session started: same id, same start time.
+            Assert.Contains(game.JournalLines("events").Select(JObject.Parse),
+                l => (string)l["data"]["action"] == "session" && JToken.DeepEquals(l["data"]["context"], manifest["session"]));
             Assert.Contains(manifest["plugins"], p => (string)p["guid"] == "com.alberel.valheimlogexporter");
             Assert.Contains(manifest["pluginDiskFiles"], p => ((string)p["sha256"]).Length == 64);
             Assert.Empty(manifest["issues"]);
