@@ -34,7 +34,11 @@ namespace ValheimLogExporter
             internal readonly string Id = Guid.NewGuid().ToString("N");
         }
 
-        private readonly HarmonyLib.Harmony harmony = new HarmonyLib.Harmony("com.alberel.valheimlogexporter.chat");
+        /// <summary>
+        /// Each recorder patches under its own id, so disposing an older recorder leaves a newer
+        /// one's hooks installed.
+        /// </summary>
+        private readonly HarmonyLib.Harmony harmony = new HarmonyLib.Harmony("com.alberel.valheimlogexporter.chat." + Guid.NewGuid().ToString("N"));
         private readonly Journal journal;
         private readonly SessionContext session;
         private readonly Action<string> warning;
@@ -268,7 +272,9 @@ namespace ValheimLogExporter
 
         public void Dispose()
         {
-            harmony.UnpatchSelf();
+            // Removes this recorder's patches by their owner id; removing them by patch method
+            // would also remove a newer recorder's, which share the handler methods.
+            foreach (var method in harmony.GetPatchedMethods().ToList()) harmony.Unpatch(method, HarmonyPatchType.All, harmony.Id);
             // Clears active only if it still points here, so a newer recorder stays registered.
             if (active == this) active = null;
             Reset();

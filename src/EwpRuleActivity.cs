@@ -49,10 +49,11 @@ namespace ValheimLogExporter
         private static EwpActivityObserver active;
         /// <summary>
         /// Admissions and catalog hooks use separate Harmony ids, so Stop can unpatch admissions
-        /// while the catalog hooks stay installed until Dispose.
+        /// while the catalog hooks stay installed until Dispose. Each observer has its own ids and
+        /// unpatches by them, so disposing an older observer leaves a newer one's hooks installed.
         /// </summary>
-        private readonly Harmony harmony = new Harmony("com.alberel.valheimlogexporter.ewp-observer");
-        private readonly Harmony catalogHarmony = new Harmony("com.alberel.valheimlogexporter.ewp-catalog");
+        private readonly Harmony harmony = new Harmony("com.alberel.valheimlogexporter.ewp-observer." + Guid.NewGuid().ToString("N"));
+        private readonly Harmony catalogHarmony = new Harmony("com.alberel.valheimlogexporter.ewp-catalog." + Guid.NewGuid().ToString("N"));
         /// <summary>
         /// Keyed by object identity, so two rule objects with equal contents still get separate
         /// ids.
@@ -240,7 +241,7 @@ namespace ValheimLogExporter
             {
                 SourceFailure(error.Message);
                 // Unpatching here means the first patch is never left active without its partner.
-                try { catalogHarmony.UnpatchSelf(); } catch { }
+                try { foreach (MethodBase method in new List<MethodBase>(catalogHarmony.GetPatchedMethods())) catalogHarmony.Unpatch(method, HarmonyPatchType.All, catalogHarmony.Id); } catch { }
             }
         }
 
@@ -509,7 +510,7 @@ namespace ValheimLogExporter
                                 !writer.WorkerAlive && writer.Flush(0, true), workerFailure); };
             }
             // An unpatch error is recorded, but it does not block the state change below.
-            try { harmony.UnpatchSelf(); } catch (Exception error) { failure = error.Message; }
+            try { foreach (MethodBase method in new List<MethodBase>(harmony.GetPatchedMethods())) harmony.Unpatch(method, HarmonyPatchType.All, harmony.Id); } catch (Exception error) { failure = error.Message; }
             // Status stays "Saving" until Tick sees that the worker has exited and calls
             // CompleteStop.
             enabled = false; writer?.RequestStop(); Status = writer == null ? "Off" : "Saving EWP recording...";
@@ -531,7 +532,7 @@ namespace ValheimLogExporter
             Stop();
             trace?.Flush(2000, true); trace?.Dispose(); CompleteStop();
             if (ReferenceEquals(active, this)) active = null;
-            catalogHarmony.UnpatchSelf();
+            foreach (MethodBase method in new List<MethodBase>(catalogHarmony.GetPatchedMethods())) catalogHarmony.Unpatch(method, HarmonyPatchType.All, catalogHarmony.Id);
             lock (gate) {
                 entries.Clear(); sources.Clear();
             }

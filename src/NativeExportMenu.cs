@@ -127,7 +127,7 @@ namespace ValheimLogExporter
           // Must be set before any button is built, because the static PrepareButton registers
           // labels only through active.
           active = this;
-          harmony = new Harmony("com.alberel.valheimlogexporter.native-menu");
+          harmony = new Harmony("com.alberel.valheimlogexporter.native-menu." + Guid.NewGuid().ToString("N"));
           try {
           harmony.Patch(AccessTools.Method(typeof(Menu),"Update"),
               prefix:new HarmonyMethod(typeof(NativeExportMenu),nameof(BeforeMenuUpdate))); // uses Menu's ZInput, not Unity Input
@@ -135,7 +135,7 @@ namespace ValheimLogExporter
               postfix:new HarmonyMethod(typeof(NativeExportMenu),nameof(AfterNavigation)));
           harmony.Patch(AccessTools.Method(typeof(Menu),"Hide"),
               postfix:new HarmonyMethod(typeof(NativeExportMenu),nameof(AfterHide)));
-          } catch { harmony.UnpatchSelf(); if(active==this)active=null; throw; }
+          } catch { foreach(var method in harmony.GetPatchedMethods().ToList())harmony.Unpatch(method,HarmonyPatchType.All,harmony.Id); if(active==this)active=null; throw; }
         }
 
         /// <summary>
@@ -928,12 +928,14 @@ namespace ValheimLogExporter
         }
 
         /// <summary>
-        /// Removes the patches before tearing down the UI, so no menu callback runs against a
-        /// half-removed instance; repeated calls do nothing.
+        /// Removes this menu's patches, by its own id so a newer menu keeps its hooks, before
+        /// tearing down the UI, so no menu callback runs against a half-removed instance; repeated
+        /// calls do nothing.
         /// </summary>
         public void Dispose()
         {
-            if(disposed)return;disposed=true;harmony.UnpatchSelf();Remove();
+            if(disposed)return;disposed=true;
+            foreach(var method in harmony.GetPatchedMethods().ToList())harmony.Unpatch(method,HarmonyPatchType.All,harmony.Id);Remove();
             if(active==this)active=null;
         }
     }

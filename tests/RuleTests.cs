@@ -167,6 +167,23 @@ namespace Tests
         }
 
         [Fact]
+        public void ANewerChatRecorderKeepsItsHooksWhenAnOlderOneIsDisposed()
+        {
+            string folder = Temp();
+            var journal = new Journal(folder, "test");
+            var older = new ChatRecorder(journal, new SessionContext(), _ => { });
+            using (new ChatRecorder(journal, new SessionContext(), _ => { }))
+            {
+                older.Dispose();
+                var holder = new UnityEngine.GameObject("chat");
+                holder.SetActive(false);
+                holder.AddComponent<Chat>().OnNewChatMessage(7, UnityEngine.Vector3.zero, Talker.Type.Normal, null, "still heard");
+            }
+            journal.Dispose();
+            Assert.Contains("still heard", File.ReadAllText(Assert.Single(Directory.GetFiles(folder, "chat-*"))));
+        }
+
+        [Fact]
         public void TraceWriterNumbersEveryRecordWritesEachCatalogOnceAndSealsOnFlush()
         {
             string folder = Temp();

@@ -109,12 +109,3 @@ namespace BepInEx.Bootstrap
         }
     }
 }
-
-namespace HarmonyLib
-{
-    /// <summary>The loader's Harmony build has UnpatchSelf; Lib.Harmony has UnpatchAll(id).</summary>
-    public static class HarmonyUnpatchSelf
-    {
-        public static void UnpatchSelf(this Harmony harmony) => harmony.UnpatchAll(harmony.Id);
-    }
-}
