@@ -9,6 +9,7 @@
 using BepInEx.Logging;
 using System;
 using System.Collections.Generic;
+using System.Text.RegularExpressions;
 
 namespace ValheimLogExporter
 {
@@ -36,9 +37,10 @@ namespace ValheimLogExporter
             string source = e.Source.SourceName;
             string data = Convert.ToString(e.Data);
             // Source and message are lowercased together, so a keyword matches in either part
-            // regardless of case.
+            // regardless of case. "ewp" counts only between non-letters, so "viewport" does not
+            // match.
             string identity = (source + " " + data).ToLowerInvariant();
-            if (!identity.Contains("expand world") && !identity.Contains("expand_world") && !identity.Contains("ewp"))
+            if (!identity.Contains("expand world") && !identity.Contains("expand_world") && !Regex.IsMatch(identity, "(?<![a-z])ewp(?![a-z])"))
                 return;
             lock (gate)
             {
