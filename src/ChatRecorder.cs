@@ -272,9 +272,7 @@ namespace ValheimLogExporter
 
         public void Dispose()
         {
-            // Removes this recorder's patches by their owner id; removing them by patch method
-            // would also remove a newer recorder's, which share the handler methods.
-            foreach (var method in harmony.GetPatchedMethods().ToList()) harmony.Unpatch(method, HarmonyPatchType.All, harmony.Id);
+            harmony.UnpatchOwn();
             // Clears active only if it still points here, so a newer recorder stays registered.
             if (active == this) active = null;
             Reset();

@@ -241,7 +241,7 @@ namespace ValheimLogExporter
             {
                 SourceFailure(error.Message);
                 // Unpatching here means the first patch is never left active without its partner.
-                try { foreach (MethodBase method in new List<MethodBase>(catalogHarmony.GetPatchedMethods())) catalogHarmony.Unpatch(method, HarmonyPatchType.All, catalogHarmony.Id); } catch { }
+                try { catalogHarmony.UnpatchOwn(); } catch { }
             }
         }
 
@@ -510,7 +510,7 @@ namespace ValheimLogExporter
                                 !writer.WorkerAlive && writer.Flush(0, true), workerFailure); };
             }
             // An unpatch error is recorded, but it does not block the state change below.
-            try { foreach (MethodBase method in new List<MethodBase>(harmony.GetPatchedMethods())) harmony.Unpatch(method, HarmonyPatchType.All, harmony.Id); } catch (Exception error) { failure = error.Message; }
+            try { harmony.UnpatchOwn(); } catch (Exception error) { failure = error.Message; }
             // Status stays "Saving" until Tick sees that the worker has exited and calls
             // CompleteStop.
             enabled = false; writer?.RequestStop(); Status = writer == null ? "Off" : "Saving EWP recording...";
@@ -532,7 +532,7 @@ namespace ValheimLogExporter
             Stop();
             trace?.Flush(2000, true); trace?.Dispose(); CompleteStop();
             if (ReferenceEquals(active, this)) active = null;
-            foreach (MethodBase method in new List<MethodBase>(catalogHarmony.GetPatchedMethods())) catalogHarmony.Unpatch(method, HarmonyPatchType.All, catalogHarmony.Id);
+            catalogHarmony.UnpatchOwn();
             lock (gate) {
                 entries.Clear(); sources.Clear();
             }

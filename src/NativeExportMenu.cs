@@ -135,7 +135,7 @@ namespace ValheimLogExporter
               postfix:new HarmonyMethod(typeof(NativeExportMenu),nameof(AfterNavigation)));
           harmony.Patch(AccessTools.Method(typeof(Menu),"Hide"),
               postfix:new HarmonyMethod(typeof(NativeExportMenu),nameof(AfterHide)));
-          } catch { foreach(var method in harmony.GetPatchedMethods().ToList())harmony.Unpatch(method,HarmonyPatchType.All,harmony.Id); if(active==this)active=null; throw; }
+          } catch { harmony.UnpatchOwn(); if(active==this)active=null; throw; }
         }
 
         /// <summary>
@@ -934,8 +934,7 @@ namespace ValheimLogExporter
         /// </summary>
         public void Dispose()
         {
-            if(disposed)return;disposed=true;
-            foreach(var method in harmony.GetPatchedMethods().ToList())harmony.Unpatch(method,HarmonyPatchType.All,harmony.Id);Remove();
+            if(disposed)return;disposed=true;harmony.UnpatchOwn();Remove();
             if(active==this)active=null;
         }
     }
