@@ -148,7 +148,7 @@ namespace ValheimLogExporter {
         // Stored as null first so the summary keeps its key position; Summarize fills it in later.
         Manifest["summary"] = null;
         Manifest["schema"] = "valheim.logexporter/1";
-        Manifest["version"] = "1.0.41";
+        Manifest["version"] = ExportPlugin.PluginVersion;
         Manifest["createdUtc"] = created.UtcDateTime.ToString("o");
         Manifest["createdLocal"] = created.ToString("o");
         Manifest["process"] = ExportPlugin.ProcessId;
@@ -192,7 +192,7 @@ namespace ValheimLogExporter {
         // Exporter journals are mapped through JournalPath, which drops non-.jsonl files; the
         // "client" subdirectory is skipped whenever no local history is supplied.
         AddTree(journals, "logs/exporter".TrimEnd('/'), null, false, null,
-          history == null ? "client" : null, JournalPath);
+          history == null ? LogSegment.ClientFolder : null, JournalPath);
 
         var plugins = new List<object>();
         // ToArray snapshots the loaded plugin table before iterating it.
@@ -544,10 +544,10 @@ namespace ValheimLogExporter {
         // Only IOException is turned into an issue here; any other write error ends the staging
         // pass.
         if (clientFpsReport != null) {
-          var file = Path.Combine(Staging, "Client FPS.txt");
+          var file = Path.Combine(Staging, FramerateRecorder.FileName);
           try {
             File.WriteAllText(file, clientFpsReport);
-            clientFpsPath = "Client FPS.txt";
+            clientFpsPath = FramerateRecorder.FileName;
           } catch (IOException error) {
             File.Delete(file);
             Issues.Add("Client framerate: " + error.Message);
@@ -570,7 +570,7 @@ namespace ValheimLogExporter {
           // next file once its partial copy is deleted.
           var staged = "f" + receipts.Count.ToString(CultureInfo.InvariantCulture);
           try {
-            var legacyJournal = item.Item2.StartsWith("logs/exporter/",
+            var legacyJournal = item.Item2.StartsWith(LocalLogHistory.ArchivePrefix,
               StringComparison.Ordinal);
             var source = item.Item1;
             // An open segment that was sealed after pinning is found again by its sealed name.
@@ -765,7 +765,7 @@ namespace ValheimLogExporter {
       Manifest["summary"] = new {
         world = Manifest["worldName"],
         createdLocal = Manifest["createdLocal"],
-        runningExporterVersion = "1.0.41",
+        runningExporterVersion = ExportPlugin.PluginVersion,
         outcome = partial ? "partial" : "complete",
         worldFiles = new {
           requested = WorldRequested,
@@ -1004,7 +1004,7 @@ namespace ValheimLogExporter {
             RemoveServerArchive();
             serverReceipts.Clear();
             // The chat file is rebuilt by DescribeExport from the remaining data.
-            File.Delete(Path.Combine(Staging, "Chat.txt"));
+            File.Delete(Path.Combine(Staging, ChatTranscript.Name));
             ServerCanConfirm = ServerIncluded = false;
             // A world taken from the server goes with it; a local snapshot world is kept.
             if (worldSnapshot == null) {

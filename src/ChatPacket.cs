@@ -16,7 +16,7 @@ namespace ValheimLogExporter
 
         internal static bool RecordedType(int type)
         {
-            return type == 1 || type == 2;
+            return type == (int)Talker.Type.Normal || type == (int)Talker.Type.Shout;
         }
 
         internal static ChatPacket Read(bool positioned, ZPackage original)

@@ -111,7 +111,7 @@ namespace ValheimLogExporter
             journal.Write("chat", session.Id, new
             {
                 source,
-                channel = type == 2 ? "shout" : "say",
+                channel = type == (int)Talker.Type.Shout ? "shout" : "say",
                 senderPeerId = peer,
                 playerName = string.IsNullOrWhiteSpace(user?.Name) ? player : user.Name,
                 platformUserId = user == null ? null : user.UserId.ToString(),

@@ -263,7 +263,7 @@ namespace ValheimLogExporter
                 // The writer is created before enabled is set, so Admitted never sees enabled with
                 // a null trace.
                 trace = new EwpTraceWriter(directory, ExportPlugin.ProcessId, 8192,
-                                           4194304L, clientRecording);
+                                           Journal.SegmentBytes, clientRecording);
                 enabled = true;
                 // If patching throws, the catch calls Stop, which unpatches and asks the writer
                 // just created to stop.

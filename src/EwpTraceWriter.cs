@@ -29,7 +29,7 @@ namespace ValheimLogExporter {
   readonly Func<bool> clientRecording; readonly long segmentBytes; long sequence, accepted, written, dropped, completed, flushed, lastAccepted, oversized;
   bool stopping, finished, clientSegment; long sealThrough, sealRequested, sealFinished; string failure, sealFailure;
   readonly List<string> unsealed = new List<string>(); StreamWriter stream; int segment; long currentBytes;
-  internal EwpTraceWriter(string directory, string process, int capacity=8192, long segmentBytes=4194304, Func<bool> clientRecording=null) {
+  internal EwpTraceWriter(string directory, string process, int capacity=8192, long segmentBytes=Journal.SegmentBytes, Func<bool> clientRecording=null) {
    if(capacity<1||segmentBytes<1) throw new ArgumentOutOfRangeException();
    this.directory=directory; this.process=process; this.capacity=capacity; this.segmentBytes=segmentBytes; this.clientRecording=clientRecording;
    ArchiveCore.RejectLinks(directory); Directory.CreateDirectory(directory);

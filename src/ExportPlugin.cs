@@ -151,7 +151,7 @@ public sealed class ExportPlugin : BaseUnityPlugin {
             logHistory = new LocalLogHistory(root, journalDirectory, text => Logger.LogWarning(text), false);
             recordFramerate = Config.Bind("Diagnostics", "Record framerate dips", true,
                 "Adds this client's framerate summary and dips to exports. Turning this off clears this session's FPS recording.");
-            lowFpsThreshold = Config.Bind("Diagnostics", "Low FPS threshold", 50,
+            lowFpsThreshold = Config.Bind("Diagnostics", "Low FPS threshold", FramerateRecorder.DefaultThreshold,
                 new ConfigDescription("FPS below which sustained dips are recorded.",
                     new AcceptableValueRange<int>(1, int.MaxValue)));
             framerateFocused = Application.isFocused;
@@ -575,7 +575,7 @@ public sealed class ExportPlugin : BaseUnityPlugin {
         progress = worldSnapshot == null
             ? "Collecting logs and project files..."
             : worldSnapshot.Reused
-                ? "Waiting for world save..."
+                ? WorldSnapshot.WaitingStatus
                 : "Saving world...";
         cancellation = new CancellationTokenSource();
         // The remote flag is passed as the coroutine's server parameter.

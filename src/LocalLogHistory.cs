@@ -48,7 +48,7 @@ internal sealed class LocalLogHistory
     {
         this.server = server;
         stateFile = Path.Combine(directory, server ? "server-trace-history.json" : "recording-history.json");
-        recordingDirectory = Path.GetFullPath(Path.Combine(journals, server ? "server-traces" : "client"));
+        recordingDirectory = Path.GetFullPath(Path.Combine(journals, server ? LogSegment.ServerTraceFolder : LogSegment.ClientFolder));
         this.warning = warning;
         marks = Load(Path.Combine(directory, "local-log-history.json"));
         canClear = marks.Values.Any(CanRetire);

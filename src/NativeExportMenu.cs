@@ -291,7 +291,7 @@ namespace ValheimLogExporter
             // of padding, which also holds the footer text placed between 48 and 68 pixels above
             // the bottom.
             footerHeight=backButton.GetComponent<RectTransform>().rect.height+ToggleLabelRight+20+ToggleLabelLeft;
-            var footer=AddText(panel.transform,title,"Version",()=>"1.0.41",14,0,20);
+            var footer=AddText(panel.transform,title,"Version",()=>ExportPlugin.PluginVersion,14,0,20);
             footer.rectTransform.anchorMin=new Vector2(0,0);footer.rectTransform.anchorMax=new Vector2(1,0);
             footer.rectTransform.offsetMin=new Vector2(55,ToggleLabelLeft);
             footer.rectTransform.offsetMax=new Vector2(-55,68);
@@ -577,7 +577,7 @@ namespace ValheimLogExporter
             labelRect.anchorMin=Vector2.zero;labelRect.anchorMax=Vector2.one;
             // The label fills the row from 48 px in from the left, clear of the checkbox, to 12 px
             // from the right; with wrapping off, CenterToggles can use its single-line width.
-            labelRect.offsetMin=new Vector2(ToggleLabelLeft,0);labelRect.offsetMax=new Vector2(-12,0);
+            labelRect.offsetMin=new Vector2(ToggleLabelLeft,0);labelRect.offsetMax=new Vector2(-ToggleLabelRight,0);
             label.textWrappingMode=TextWrappingModes.NoWrap;
             foreach(var group in toggle.GetComponentsInChildren<CanvasGroup>(true)){
                 group.alpha=1;group.interactable=true;group.blocksRaycasts=true;

@@ -267,7 +267,7 @@ internal sealed class NetworkExport : IDisposable
 				// Ready carries the capability in id, 1 or 0 in number for permission, and in text
 				// either the version or the refusal reason.
 				Send(rpc, TransferProtocol.Kind.Ready, allowed ? WindowCapability : "",
-					allowed ? 1 : 0, allowed ? "1.0.41" : "Server logs require a server admin account.", null);
+					allowed ? 1 : 0, allowed ? ExportPlugin.PluginVersion : "Server logs require a server admin account.", null);
 				return;
 			}
 			if (frame.kind == TransferProtocol.Kind.Ready && IsServerPeer(rpc))
@@ -338,7 +338,7 @@ internal sealed class NetworkExport : IDisposable
 				// The length must be from 1 byte to 16 GiB and the text must be a valid hash.
 				// CreateNew throws if a partial file already exists, and ownsPartial is set only
 				// after creation, so a file this request did not make is never deleted.
-				if (incoming.stream != null || frame.number <= 0 || frame.number > 17179869184L || !TransferProtocol.IsHash(frame.text))
+				if (incoming.stream != null || frame.number <= 0 || frame.number > TransferProtocol.MaxArchive || !TransferProtocol.IsHash(frame.text))
 					throw new IOException("Invalid server archive header.");
 				ArchiveCore.Space(Path.GetDirectoryName(incoming.path), frame.number);
 				incoming.length = frame.number; incoming.hash = frame.text;
@@ -378,7 +378,7 @@ internal sealed class NetworkExport : IDisposable
 					// Sends Next on each full window. With window 8 that is after 262144, 524288
 					// and so on, which works because the server sends 32768-byte chunks except the
 					// final one, and the final one completes the download instead.
-					if (incoming.offset % (incoming.window * 32768L) == 0)
+					if (incoming.offset % (incoming.window * TransferProtocol.ChunkSize) == 0)
 						Send(rpc, TransferProtocol.Kind.Next, incoming.id, incoming.offset);
 				}
 			}
@@ -541,7 +541,7 @@ internal sealed class NetworkExport : IDisposable
 			}
 			// hash was set by the worker before it returned the file path.
 			task.stream = File.OpenRead(task.file); task.length = task.stream.Length;
-			if (task.length > 17179869184L)
+			if (task.length > TransferProtocol.MaxArchive)
 			{
 				TrySend(task.rpc, TransferProtocol.Kind.Error, task.id,
 					"Server ZIP is too large to transfer. Find it in the server's ServerTransfers folder.");
@@ -560,7 +560,7 @@ internal sealed class NetworkExport : IDisposable
 			while (task.allowance > 0 && task.offset < task.length && queued++ < ChunksPerUpdate &&
 				task.rpc.GetSocket().GetSendQueueSize() < 262144)
 			{
-				byte[] bytes = new byte[(int)Math.Min(32768L, task.length - task.offset)];
+				byte[] bytes = new byte[(int)Math.Min(TransferProtocol.ChunkSize, task.length - task.offset)];
 				// A short read throws. Tick's catch then logs it and stops serving.
 				if (task.stream.Read(bytes, 0, bytes.Length) != bytes.Length) throw new EndOfStreamException("Server ZIP shortened during transfer.");
 				Send(task.rpc, TransferProtocol.Kind.Chunk, task.id, task.offset, "", bytes);

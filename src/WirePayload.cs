@@ -4,7 +4,7 @@
  */
 namespace ValheimLogExporter {
 public sealed class WirePayload : ISerializableParameter {
-public const int MaximumBytes = 32768 + 512;
+public const int MaximumBytes = TransferProtocol.ChunkSize + 512;
 public byte[] Bytes { get; private set; }
 public WirePayload() {}
 public WirePayload(byte[] bytes) { if (bytes == null || bytes.Length > MaximumBytes) throw new System.IO.IOException("Invalid export frame size."); Bytes = bytes; }
