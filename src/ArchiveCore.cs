@@ -105,7 +105,7 @@ public static class ArchiveCore
             if(cancel!=null&&cancel()) throw new System.OperationCanceledException();
             // Each read is capped at the bytes still owed. Example: for 100000 bytes it reads
             // 65536, then at most 34464.
-            var count=input.Read(buffer,0,(int)System.Math.Min((long)buffer.Length,length-done)); if(count==0)throw new System.IO.EndOfStreamException("Source shortened during bounded capture.");
+            var count=input.Read(buffer,0,(int)System.Math.Min(buffer.Length,length-done)); if(count==0)throw new System.IO.EndOfStreamException("Source shortened during bounded capture.");
             output.Write(buffer,0,count); done+=count; hash?.TransformBlock(buffer,0,count,buffer,0); if(progress!=null)progress(label+": "+done+"/"+length+" bytes");
         }
         // Checking once more after the last chunk means a cancel made during the final write is

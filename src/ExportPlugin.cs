@@ -885,9 +885,8 @@ public sealed class ExportPlugin : BaseUnityPlugin {
     private void TryReadLast() {
         try {
             string folder = ReadLastExport();
-            bool missing;
             // Only an export that still resolves to a folder or ZIP is kept.
-            if (SavedExportFolder(folder, out missing) != null) lastExport = folder;
+            if (SavedExportFolder(folder, out _) != null) lastExport = folder;
         } catch {
         }
     }
@@ -1002,7 +1001,7 @@ public sealed class ExportPlugin : BaseUnityPlugin {
     private void ReleaseAfter(IDisposable item, Task work) {
         // Reading Exception marks a faulted task as observed. Dispose runs on the thread pool, not
         // the game thread.
-        work.ContinueWith(completed => { var ignored = completed.Exception; Release(item); },
+        work.ContinueWith(completed => { _ = completed.Exception; Release(item); },
             TaskScheduler.Default);
     }
 

@@ -195,13 +195,13 @@ internal sealed class FramerateRecorder(int threshold)
         StringBuilder text = new();
         text.AppendFormat(CultureInfo.InvariantCulture, "Client framerate\nDip threshold: {0} FPS\nSampled {1:F1} s | Average {2:F1} FPS | Longest frame {3:F1} ms at {4}\n",
             Threshold, seconds, frames / seconds, largest.Seconds * 1000, Timestamp(largest.Utc));
-        object pending = dip.Confirmed ? dip : null;
-        WriteCount(text, "Sustained dips", dipCount + (pending == null ? 0 : 1));
+        bool pending = dip.Confirmed;
+        WriteCount(text, "Sustained dips", dipCount + (pending ? 1 : 0));
         // If a pending dip will also be printed, one more stored dip is skipped; for example, 60
         // stored plus 1 pending prints stored dips 2–60 and the pending one.
-        foreach(Dip item in dips.Skip(Math.Max(0, dips.Count + (pending == null ? 0 : 1) - RecentLimit)))
+        foreach(Dip item in dips.Skip(Math.Max(0, dips.Count + (pending ? 1 : 0) - RecentLimit)))
             WriteDip(text, item, false);
-        if(pending != null)
+        if(pending)
             WriteDip(text, dip, dip.End == sampleStart);
         WriteCount(text, "Samples with long frames (100 ms or more)", longFrameSamples + (current.Count > 0 ? 1 : 0));
         text.Append("Long frames: ").AppendLine((totalLongFrames + current.Count).ToString(CultureInfo.InvariantCulture));

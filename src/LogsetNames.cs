@@ -49,9 +49,8 @@ namespace ValheimLogExporter
                 int end = file.Length - suffix.Length;
                 int number = slash + PartSeparator.Length;
                 if (slash < 0 || number >= end) continue;
-                int part, count;
-                if (!int.TryParse(file.Substring(PartPrefix.Length, slash - PartPrefix.Length), NumberStyles.None, CultureInfo.InvariantCulture, out part) ||
-                    !int.TryParse(file.Substring(number, end - number), NumberStyles.None, CultureInfo.InvariantCulture, out count) ||
+                if (!int.TryParse(file.Substring(PartPrefix.Length, slash - PartPrefix.Length), NumberStyles.None, CultureInfo.InvariantCulture, out int part) ||
+                    !int.TryParse(file.Substring(number, end - number), NumberStyles.None, CultureInfo.InvariantCulture, out int count) ||
                     part < 1 || part > count || count < 2 || !string.Equals(file, PartName(name, part, count), StringComparison.Ordinal)) continue;
                 total = Math.Max(total, count);
             }

@@ -505,8 +505,7 @@ namespace ValheimLogExporter
         /// </summary>
         TMP_Text OptionNote(Transform parent,TMP_Text template,string name,Func<string> content,float height)
         {
-            var text=AddText(parent,template,name,content,16,0,height,TextAlignmentOptions.Top);
-            return text;
+            return AddText(parent,template,name,content,16,0,height,TextAlignmentOptions.Top);
         }
 
         Image PanelImage(Transform parent,string name,Color color)
@@ -531,8 +530,7 @@ namespace ValheimLogExporter
             var native=menu.m_settingsPrefab?menu.m_settingsPrefab.GetComponentsInChildren<Toggle>(true)
                 .FirstOrDefault(t=>t.graphic&&t.targetGraphic):null;
             if(!native)throw new InvalidOperationException("Native settings checkbox template is unavailable.");
-            var source=native;
-            var toggle=UnityEngine.Object.Instantiate(source,parent,false);
+            var toggle=UnityEngine.Object.Instantiate(native,parent,false);
             // A fresh event drops listeners copied from the template; the clone stays inactive
             // until it is rewired.
             toggle.name=name;toggle.gameObject.SetActive(false);toggle.onValueChanged=new Toggle.ToggleEvent();

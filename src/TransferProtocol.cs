@@ -101,10 +101,9 @@ namespace ValheimLogExporter
 
     internal static bool IsId(string id)
     {
-      System.Guid parsed;
       // Format "N" is exactly 32 hex digits without hyphens, and the parse accepts either letter
       // case.
-      return id.Length == 32 && System.Guid.TryParseExact(id, "N", out parsed);
+      return id.Length == 32 && System.Guid.TryParseExact(id, "N", out _);
     }
 
     internal static bool IsHash(string hash)

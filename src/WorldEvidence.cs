@@ -23,7 +23,7 @@ internal static class WorldEvidence {
 internal static IEnumerable<string> Files(Dictionary<string, ZipArchiveEntry> entries, JObject world, long activeWorldUid) {
 JToken saveToken = world["saveNumber"]; JToken uidToken = world["worldUid"];
 if (saveToken == null || saveToken.Type != JTokenType.Integer || uidToken == null || uidToken.Type != JTokenType.Integer) throw new IOException("Server world generation or ID is missing.");
-long saveNumber = (long)world["saveNumber"]; long ownerUid = (long)world["worldUid"];
+long saveNumber = (long)saveToken; long ownerUid = (long)uidToken;
 if (saveNumber < 0 || saveNumber > uint.MaxValue) throw new IOException("Invalid server world generation.");
 // An activeWorldUid of 0 skips the ownership check.
 if (activeWorldUid != 0 && ownerUid != activeWorldUid) throw new IOException("Server snapshot belongs to another world.");
@@ -38,7 +38,7 @@ return ArchiveCore.WorldHeaders(generation).Concat(chunks).Select(name => "world
 /// An absent entry and a zero-length entry both give 0, so the check above treats an empty chunk as
 /// missing.
 /// </summary>
-private static long Present(Dictionary<string, ZipArchiveEntry> entries, string name) { ZipArchiveEntry entry; return entries.TryGetValue("world/" + name, out entry) ? entry.Length : 0; }
+private static long Present(Dictionary<string, ZipArchiveEntry> entries, string name) { return entries.TryGetValue("world/" + name, out ZipArchiveEntry entry) ? entry.Length : 0; }
 private static Stream OpenEntry(Dictionary<string, ZipArchiveEntry> entries, string name) { return entries["world/" + name].Open(); }
 }
 }

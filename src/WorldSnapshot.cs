@@ -89,7 +89,7 @@ if (!deadline.HasValue) {
 var block = AccessTools.Method(typeof(ZNet), "HardSaveBlock");
 if (block == null) throw new InvalidOperationException("The native world-save cooldown check is unavailable.");
 if ((bool)block.Invoke(net, null)) { step = WorldSnapshotStep.WaitForSave; throw new InvalidOperationException("The world save is on cooldown."); }
-if (!net.EnoughDiskSpaceAvailable(out bool low, false, null)) throw new ExportDiskSpaceException("The game reports insufficient world-save space.");
+if (!net.EnoughDiskSpaceAvailable(out _, false, null)) throw new ExportDiskSpaceException("The game reports insufficient world-save space.");
 progress("Saving world...");
 step = WorldSnapshotStep.Save;
 // The tracker's count must rise during net.Save; an unchanged count means no save began.
@@ -167,7 +167,7 @@ var read = storage != null ? storage.PropertyType.GetMethod("ReadFile") : null;
 if (read == null) throw new IOException("Native cloud reader unavailable.");
 // A name missing from the listing fails, and any file over 256 MiB raises the dedicated exception.
 foreach (string part in CopyFiles(target, output, cancel,
-name => { string path; if (!paths.TryGetValue(name, out path)) throw new IOException("Required world file missing: " + name); long length = checked((long)FileHelpers.GetFileSize(path, this.source)); if (length > 256L * 1024L * 1024L) throw new CloudWorldFileTooLargeException(); return length; },
+name => { if (!paths.TryGetValue(name, out string path)) throw new IOException("Required world file missing: " + name); long length = checked((long)FileHelpers.GetFileSize(path, this.source)); if (length > 256L * 1024L * 1024L) throw new CloudWorldFileTooLargeException(); return length; },
 (name,length) => {
 // Local save data is mounted only around the reflective ReadFile call. The bytes come back through
 // the second argument and must match the size measured before.
