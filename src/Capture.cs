@@ -191,7 +191,7 @@ namespace ValheimLogExporter {
         });
         // Exporter journals are mapped through JournalPath, which drops non-.jsonl files; the
         // "client" subdirectory is skipped whenever no local history is supplied.
-        AddTree(journals, "logs/exporter".TrimEnd('/'), null, false, null,
+        AddTree(journals, "logs/exporter", null, false, null,
           history == null ? LogSegment.ClientFolder : null, JournalPath);
 
         var plugins = new List<object>();
@@ -570,34 +570,34 @@ namespace ValheimLogExporter {
           // next file once its partial copy is deleted.
           var staged = "f" + receipts.Count.ToString(CultureInfo.InvariantCulture);
           try {
-            var legacyJournal = item.Item2.StartsWith(LocalLogHistory.ArchivePrefix,
+            var exporterJournal = item.Item2.StartsWith(LocalLogHistory.ArchivePrefix,
               StringComparison.Ordinal);
             var source = item.Item1;
             // An open segment that was sealed after pinning is found again by its sealed name.
-            if (legacyJournal && LogSegment.IsOpen(source) && !File.Exists(source)) {
+            if (exporterJournal && LogSegment.IsOpen(source) && !File.Exists(source)) {
               source = LogSegment.SealedPath(source);
             }
             // A closed recording known to the server history belongs to it; otherwise the local
             // history decides. Recordings are always copied exact, and retirement data is looked
             // up only for segments that are no longer open.
-            bool journal = legacyJournal && serverHistory != null &&
+            bool serverRecording = exporterJournal && serverHistory != null &&
               serverHistory.IsClosedRecording(source);
-            var retirementHistory = journal ? serverHistory : history;
-            bool recording = journal ||
-              (legacyJournal && history != null && history.IsClosedRecording(source));
-            var retired = legacyJournal && !LogSegment.IsOpen(source) ?
+            var retirementHistory = serverRecording ? serverHistory : history;
+            bool recording = serverRecording ||
+              (exporterJournal && history != null && history.IsClosedRecording(source));
+            var retired = exporterJournal && !LogSegment.IsOpen(source) ?
               retirementHistory?.Retired(item.Item2) : null;
             using (var pinned = new PinnedFile(source, item.Item2, item.Item3 || recording)) {
               var receipt = pinned.Copy(Staging, cancel, retired, staged);
               if (receipt == null) {
                 continue;
               }
-              if (legacyJournal) {
+              if (exporterJournal) {
                 IndexRecording(receipt, cancel);
               }
               // Only non-empty closed recordings are passed to the later history update.
               if (recording && receipt.bytes > 0) {
-                (journal ? closedServerRecordings : closedRecordings).Add(receipt);
+                (serverRecording ? closedServerRecordings : closedRecordings).Add(receipt);
               }
               receipts.Add(receipt);
             }
@@ -877,9 +877,9 @@ namespace ValheimLogExporter {
         if (stageServerWorld) {
           var before = serverReceipts.Count;
           try {
-            var manifest = JObject.FromObject(Manifest["session"]);
+            var session = JObject.FromObject(Manifest["session"]);
             stage(WorldEvidence.Files(entries, serverWorld,
-              ChatTranscript.Number(manifest["worldUid"])));
+              ChatTranscript.Number(session["worldUid"])));
             WorldIncluded = true;
           } catch (OperationCanceledException) {
             throw;

@@ -297,10 +297,10 @@ namespace ValheimLogExporter {
             }
             double? x = Coordinate(position == null ? null : position["x"]);
             double? y = Coordinate(position == null ? null : position["y"]);
-            double? zValue = Coordinate(position == null ? null : position["z"]);
+            double? z = Coordinate(position == null ? null : position["z"]);
             // All three coordinates must be present and numeric, or there is no position at all.
-            return x.HasValue && y.HasValue && zValue.HasValue ?
-                ((double, double, double)?)(x.Value, y.Value, zValue.Value) : null;
+            return x.HasValue && y.HasValue && z.HasValue ?
+                ((double, double, double)?)(x.Value, y.Value, z.Value) : null;
         }
         static string Text(JToken value) {
             return value != null && value.Type == JTokenType.String ? (string)value : null;

@@ -384,11 +384,11 @@ namespace ValheimLogExporter
         /// </summary>
         private static void Admitted(object __0, object __1)
         {
-            EwpActivityObserver value = active;
-            if (value == null || !value.enabled || value.faulted) return;
+            EwpActivityObserver observer = active;
+            if (observer == null || !observer.enabled || observer.faulted) return;
             try {
-                lock (value.gate) {
-                    Entry rule = value.Get(__0, true);
+                lock (observer.gate) {
+                    Entry rule = observer.Get(__0, true);
                     if (rule == null) return;
                     // The catalog object is built once per entry and reused, so the trace gets the
                     // same rule metadata each time. Converted resets it to null when the source
@@ -396,13 +396,13 @@ namespace ValheimLogExporter
                     if (rule.Catalog == null) rule.Catalog = new { prefab = rule.Prefabs, type = rule.Type, args = rule.Args, source = rule.Source };
                     // The key "epoch:id" pairs each admission with its rule's catalog for the
                     // current EWP reload.
-                    value.trace.Enqueue(value.session.Id, new {
-                        action = "ewp-rule-admission", epoch = value.epoch, id = rule.Id,
-                        context = value.Context(__1, rule.Type)
-                    }, value.epoch + ":" + rule.Id, rule.Catalog);
+                    observer.trace.Enqueue(observer.session.Id, new {
+                        action = "ewp-rule-admission", epoch = observer.epoch, id = rule.Id,
+                        context = observer.Context(__1, rule.Type)
+                    }, observer.epoch + ":" + rule.Id, rule.Catalog);
                 }
             }
-            catch (Exception error) { value.failure = error.Message; value.faulted = true; }
+            catch (Exception error) { observer.failure = error.Message; observer.faulted = true; }
         }
 
         /// <summary>
@@ -411,10 +411,10 @@ namespace ValheimLogExporter
         /// </summary>
         private static void Rebuilding(object __0, object __1)
         {
-            EwpActivityObserver value = active;
-            if (value == null || value.faulted) return;
-            try { lock (value.gate) {
-                value.sources.Clear(); value.entries.Clear(); value.catalogCharacters = 0; value.epoch++; value.catalogObserved = false;
+            EwpActivityObserver observer = active;
+            if (observer == null || observer.faulted) return;
+            try { lock (observer.gate) {
+                observer.sources.Clear(); observer.entries.Clear(); observer.catalogCharacters = 0; observer.epoch++; observer.catalogObserved = false;
                 var paths = __0 as IEnumerable; var content = __1 as IDictionary;
                 if (paths == null || content == null) throw new InvalidOperationException("EWP reload mapping unavailable.");
                 // The trailing separator is trimmed and then added back once, so the prefix test
@@ -434,17 +434,17 @@ namespace ValheimLogExporter
                         // The index advances before the limit checks, so entry numbers still match
                         // positions in the file when earlier items are skipped.
                         index++;
-                        if (value.sources.Count >= MaxRules) { value.unmappedSources++; continue; }
+                        if (observer.sources.Count >= MaxRules) { observer.unmappedSources++; continue; }
                         string catalog = Text(label) + "#entry=" + index.ToString(CultureInfo.InvariantCulture);
-                        if (value.catalogCharacters + catalog.Length > MaxCatalogCharacters) { value.unmappedSources++; continue; }
-                        value.catalogCharacters += catalog.Length;
-                        value.sources[item] = catalog;
+                        if (observer.catalogCharacters + catalog.Length > MaxCatalogCharacters) { observer.unmappedSources++; continue; }
+                        observer.catalogCharacters += catalog.Length;
+                        observer.sources[item] = catalog;
                     }
                 }
                 // A successful rebuild clears any earlier catalog failure.
-                value.catalogObserved = true; value.catalogFailure = null;
-                if (value.enabled) value.Status = "Recording EWP activity.";
-            } } catch (Exception error) { value.SourceFailure(error.Message); }
+                observer.catalogObserved = true; observer.catalogFailure = null;
+                if (observer.enabled) observer.Status = "Recording EWP activity.";
+            } } catch (Exception error) { observer.SourceFailure(error.Message); }
         }
 
         /// <summary>
@@ -454,13 +454,13 @@ namespace ValheimLogExporter
         /// </summary>
         private static void Converted(object __0, Array __result)
         {
-            EwpActivityObserver value = active;
-            if (value == null || value.faulted || __result == null) return;
-            try { lock (value.gate) { if (!value.sources.TryGetValue(__0, out string source)) return;
+            EwpActivityObserver observer = active;
+            if (observer == null || observer.faulted || __result == null) return;
+            try { lock (observer.gate) { if (!observer.sources.TryGetValue(__0, out string source)) return;
                 int index = 0;
-                foreach (object item in __result) { index++; Entry rule = value.Get(item);
+                foreach (object item in __result) { index++; Entry rule = observer.Get(item);
                     if (rule != null) { rule.Source = source + "#variant=" + index.ToString(CultureInfo.InvariantCulture); rule.Catalog = null; }
-                } } } catch (Exception error) { value.SourceFailure(error.Message); }
+                } } } catch (Exception error) { observer.SourceFailure(error.Message); }
         }
 
         // Starts flushing the trace writer's pending records; the returned poll

@@ -127,7 +127,7 @@ namespace ValheimLogExporter {
   void OpenSegment(bool client){ CloseSegment(); currentBytes=0; segmentCatalogs.Clear();
    // The name combines the UTC time, the writer id and a per-writer counter, which keeps names
    // distinct across writers and segments.
-   var path="ewp-"+DateTime.UtcNow.ToString("yyyyMMddTHHmmssfff")+"-"+writerId+"-"+(++segment)+".jsonl"; stream=LogSegment.Open(directory,path,client,false,true); clientSegment=client; }
+   var name="ewp-"+DateTime.UtcNow.ToString("yyyyMMddTHHmmssfff")+"-"+writerId+"-"+(++segment)+".jsonl"; stream=LogSegment.Open(directory,name,client,false,true); clientSegment=client; }
   internal void RequestStop(){ lock(gate){stopping=true;Monitor.PulseAll(gate);} }
   /// <summary>
   /// Dispose waits at most one second for the worker and returns even if the worker is still

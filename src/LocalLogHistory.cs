@@ -189,13 +189,13 @@ internal sealed class LocalLogHistory
     private string RecordingName(string path)
     {
         string name = Path.GetFileName(path);
-        bool packet = name.StartsWith("ewp-", StringComparison.Ordinal);
+        bool trace = name.StartsWith("ewp-", StringComparison.Ordinal);
         // Accepts only "logs/exporter/<name>" ending in .jsonl, where the name starts with ewp-
         // or, on a client, events- or diagnostics-. For example, "logs/exporter/events-a.jsonl" is
         // accepted on a client but not on a server, and "logs/exporter/chat-a.jsonl" is never
         // accepted.
         return path != ArchivePrefix + name || !name.EndsWith(".jsonl", StringComparison.Ordinal)
-            || (!packet && (server || (!name.StartsWith("events-", StringComparison.Ordinal) && !name.StartsWith("diagnostics-", StringComparison.Ordinal)))) ? null : name;
+            || (!trace && (server || (!name.StartsWith("events-", StringComparison.Ordinal) && !name.StartsWith("diagnostics-", StringComparison.Ordinal)))) ? null : name;
     }
 
     private void ReclaimClosedFiles()

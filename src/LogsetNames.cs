@@ -45,11 +45,11 @@ namespace ValheimLogExporter
             foreach (string file in files)
             {
                 if (!file.StartsWith(PartPrefix, StringComparison.Ordinal) || !file.EndsWith(suffix, StringComparison.Ordinal)) continue;
-                int slash = file.IndexOf(PartSeparator, PartPrefix.Length, StringComparison.Ordinal);
+                int separator = file.IndexOf(PartSeparator, PartPrefix.Length, StringComparison.Ordinal);
                 int end = file.Length - suffix.Length;
-                int number = slash + PartSeparator.Length;
-                if (slash < 0 || number >= end) continue;
-                if (!int.TryParse(file.Substring(PartPrefix.Length, slash - PartPrefix.Length), NumberStyles.None, CultureInfo.InvariantCulture, out int part) ||
+                int number = separator + PartSeparator.Length;
+                if (separator < 0 || number >= end) continue;
+                if (!int.TryParse(file.Substring(PartPrefix.Length, separator - PartPrefix.Length), NumberStyles.None, CultureInfo.InvariantCulture, out int part) ||
                     !int.TryParse(file.Substring(number, end - number), NumberStyles.None, CultureInfo.InvariantCulture, out int count) ||
                     part < 1 || part > count || count < 2 || !string.Equals(file, PartName(name, part, count), StringComparison.Ordinal)) continue;
                 total = Math.Max(total, count);

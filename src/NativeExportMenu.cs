@@ -453,10 +453,10 @@ namespace ValheimLogExporter
         /// </summary>
         float LayoutOptions()
         {
-            float framerateTop=HistoryTop+PlaceText(framerateHint,182,0)+8;
+            float autoClearTop=HistoryTop+PlaceText(framerateHint,182,0)+8;
             autoClearToggle.transform.GetComponent<RectTransform>().anchoredPosition=
-                new Vector2(0,-framerateTop);
-            float historyHintTop=framerateTop+22+4;
+                new Vector2(0,-autoClearTop);
+            float historyHintTop=autoClearTop+22+4;
             float clearTop=historyHintTop+PlaceText(historyHint,historyHintTop,0)+14;
             var clearRect=clearButton.transform.GetComponent<RectTransform>();
             PositionButton(clearRect,0,clearTop);
