@@ -290,10 +290,10 @@ namespace ValheimLogExporter
             // Reserved space under the content: the Back button's height plus 12 + 20 + 48 pixels
             // of padding, which also holds the footer text placed between 48 and 68 pixels above
             // the bottom.
-            footerHeight=backButton.GetComponent<RectTransform>().rect.height+ToggleLabelRight+20+ToggleLabelLeft;
+            footerHeight=backButton.GetComponent<RectTransform>().rect.height+12+20+48;
             var footer=AddText(panel.transform,title,"Version",()=>ExportPlugin.PluginVersion,14,0,20);
             footer.rectTransform.anchorMin=new Vector2(0,0);footer.rectTransform.anchorMax=new Vector2(1,0);
-            footer.rectTransform.offsetMin=new Vector2(55,ToggleLabelLeft);
+            footer.rectTransform.offsetMin=new Vector2(55,48);
             footer.rectTransform.offsetMax=new Vector2(-55,68);
             // Forces LayoutScope to reposition the new toggles on the next Tick.
             remoteLayout=null;
@@ -348,8 +348,8 @@ namespace ValheimLogExporter
             framerateToggle=BuildToggle(optionsPage,"RecordFramerate","Record framerate dips",FramerateTop,setRecordFramerate);
             autoClearToggle=BuildToggle(optionsPage,"AutoClear","Auto-clear local diagnostics",HistoryTop,setAutoClearLogs);
             CenterToggles(folderToggle,framerateToggle,autoClearToggle);
-            framerateHint=OptionNote(optionsPage,text,"FramerateHint",()=>"Turning this off clears this session's FPS recording.",ToggleLabelLeft);
-            historyHint=OptionNote(optionsPage,text,"AutoClearHint",()=>"Clears finished diagnostics once saved in two exports. Keeps chat.",ToggleLabelLeft);
+            framerateHint=OptionNote(optionsPage,text,"FramerateHint",()=>"Turning this off clears this session's FPS recording.",48);
+            historyHint=OptionNote(optionsPage,text,"AutoClearHint",()=>"Clears finished diagnostics once saved in two exports. Keeps chat.",48);
             clearButton=PanelButton(optionsPage,button,"ClearLogs",()=>"Clear exported local diagnostics",0,0,ConfirmClear,520);
             clearStatus=AddText(optionsPage,text,"ClearStatus",()=>"",17,0,58);
         }
@@ -437,7 +437,7 @@ namespace ValheimLogExporter
             PositionButton(exportButton.transform.GetComponent<RectTransform>(),0,buttonTop);
             float statusTop=buttonTop+ExportButtonHeight+6;
             float archiveTop=statusTop+PlaceText(statusText,statusTop,32);
-            float actionTop=archiveTop+PlaceText(archiveText,archiveTop,0)+ToggleLabelRight;
+            float actionTop=archiveTop+PlaceText(archiveText,archiveTop,0)+12;
             PositionButton(folderButton.transform.GetComponent<RectTransform>(),-220,actionTop);
             PositionButton(cancelButton.transform.GetComponent<RectTransform>(),-220,actionTop);
             PositionButton(optionsButton.transform.GetComponent<RectTransform>(),0,actionTop);
@@ -461,7 +461,7 @@ namespace ValheimLogExporter
             var clearRect=clearButton.transform.GetComponent<RectTransform>();
             PositionButton(clearRect,0,clearTop);
             float statusTop=clearTop+clearRect.rect.height+6;
-            return statusTop+PlaceText(clearStatus,statusTop,28)+ToggleLabelRight;
+            return statusTop+PlaceText(clearStatus,statusTop,28)+12;
         }
 
         /// <summary>
